@@ -89,7 +89,7 @@ namespace Obrotro.RedirectionManager
         public LocalIMEManager(uint sessionUniqueId, Controller controller)
             : base(sessionUniqueId, Constants.VC_CTXIME, true, controller)
         {
-            using (MyTraceModule.TraceEntryExit()) { }
+            using (Log.TraceEntryExit()) { }
         }
 
         #endregion
@@ -98,14 +98,14 @@ namespace Obrotro.RedirectionManager
 
         protected override void ProcessData(byte[] data)
         {
-            using (MyTraceModule.TraceEntryExit())
+            using (Log.TraceEntryExit())
             {
                 MemoryStream dataStream = new MemoryStream(data);
                 XmlReader reader = XmlReader.Create(dataStream);
 
                 if (reader.Read())
                 {
-                    MyTraceModule.TraceInformation("LocalIMEManager::ProcessData : processing tag {0} ", reader.Name);
+                    Log.TraceInformation("LocalIMEManager::ProcessData : processing tag {0} ", reader.Name);
 
                     switch (reader.Name)
                     {
@@ -134,7 +134,7 @@ namespace Obrotro.RedirectionManager
 
                         default:
 
-                            MyTraceModule.TraceError("LocalIMEManager::ProcessData : unknown tag {0}",
+                            Log.TraceError("LocalIMEManager::ProcessData : unknown tag {0}",
                                 Encoding.UTF8.GetString(data));
 
                             break;
@@ -151,7 +151,7 @@ namespace Obrotro.RedirectionManager
 
         public bool StoreSettings(LocalIMESettings settings)
         {
-            using (MyTraceModule.TraceEntryExit())
+            using (Log.TraceEntryExit())
             {
                 LocalIMESettings _settings = settings;
 
@@ -169,7 +169,7 @@ namespace Obrotro.RedirectionManager
                 }
                 else
                 {
-                    MyTraceModule.TraceInformation("LocalIMEManager::StoreSettings : LocalIME manager is not active");
+                    Log.TraceInformation("LocalIMEManager::StoreSettings : LocalIME manager is not active");
                 }
 
                 return isActive;
@@ -178,7 +178,7 @@ namespace Obrotro.RedirectionManager
 
         public LocalIMESettings RetrieveSettings()
         {
-            using (MyTraceModule.TraceEntryExit())
+            using (Log.TraceEntryExit())
             {
                 LocalIMESettings settings = new LocalIMESettings();
                 int retryCount = 2;
@@ -193,7 +193,7 @@ namespace Obrotro.RedirectionManager
                             break;
                         PipeStateChange(false);
                         retryCount--;
-                        MyTraceModule.TraceError("LocalIMEManager::RetrieveSettings : Timeout while waiting for LocalIMESettings. Attempt = {0}",
+                        Log.TraceError("LocalIMEManager::RetrieveSettings : Timeout while waiting for LocalIMESettings. Attempt = {0}",
                             retryCount);
                     } while (retryCount > 0);
                     
@@ -210,13 +210,13 @@ namespace Obrotro.RedirectionManager
 
         protected override void PipeStateChange(bool newActiveState)
         {
-            using (MyTraceModule.TraceEntryExit())
+            using (Log.TraceEntryExit())
             {
-                MyTraceModule.TraceInformation("New state: {0}", newActiveState);
+                Log.TraceInformation("New state: {0}", newActiveState);
 
                 if (isActive && !newActiveState)
                 {
-                    MyTraceModule.TraceInformation("LocalIMEManager::PipeStateChange : We seem to have lost the pipe");
+                    Log.TraceInformation("LocalIMEManager::PipeStateChange : We seem to have lost the pipe");
                     isActive = false;
 
                     OnStatusActiveChanged();
@@ -230,7 +230,7 @@ namespace Obrotro.RedirectionManager
 
         public override void Stop()
         {
-            using (MyTraceModule.TraceEntryExit())
+            using (Log.TraceEntryExit())
             {
                 isActive = false;
 

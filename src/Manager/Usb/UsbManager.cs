@@ -4,9 +4,6 @@ using System.IO;
 using System.Xml;
 using System.Text;
 using System.Threading;
-using Obrotro.VirtualDriverProxy;
-using Obrotro.TelemetryService;
-using Obrotro.TelemetryService.VDA;
 using Obrotro.Diagnostics.Tracing;
 
 namespace Obrotro.RedirectionManager
@@ -540,5 +537,54 @@ namespace Obrotro.RedirectionManager
                     throw new InvalidDataException("Unrecognised UsbInsertAction string \"" + value + "\" passed in.");
             }
         }
+    }
+
+    public enum UsbInsertionAction
+    {
+        Always,
+        Ask,
+        Ignore,
+    }
+
+    public struct UsbSettingsData
+    {
+        public UsbInsertionAction ExistingDevices;
+        public bool ExistingDevicesReadOnly;
+        public UsbInsertionAction NewDevices;
+        public bool NewDevicesReadOnly;
+    }
+
+    public enum UsbDeviceConnectionStatus
+    {
+        Unknown,
+        Local,
+        Busy,
+        ThisSession,
+        OtherSession,
+    }
+
+    public struct UsbDeviceData
+    {
+        public string DeviceId;
+        public string DisplayName;
+        public UsbDeviceConnectionStatus ConnectionStatus;
+        public bool Attach;
+        public bool GenericDevice;
+        public bool OptiVCEnabled;
+        public bool DenyRule;
+        public bool GUsbMode;
+        public string VID;
+        public string PID;
+        public string Release;
+        public string ParentDisplayName;
+    }
+
+    // An item of the Desktop Viewer's USB device menu
+    public struct DeviceMenuItem
+    {
+        public uint Id;
+        public string Name;
+        public bool IsChecked;
+        public bool IsEnabled;
     }
 }

@@ -191,4 +191,13 @@ namespace Obrotro.RedirectionManager
             _setting = data;
         }
     }
+
+    public struct RelativeMouseSettings
+    {
+        public bool RelativeMouseSupportedByHost;
+        public bool RelativeMouseSuppportedByFeature;
+        public bool RelativeMouseEnabledByUser;
+        public bool ConstrainToWindow;
+        public bool ScaleMouseInput;
+    }
 }
