@@ -1,0 +1,105 @@
+using System;
+using System.IO;
+using System.Reflection;
+using System.Text;
+using Obrotro.ManagerReference;
+using Xunit;
+
+namespace Obrotro.RedirectionManager.Tests
+{
+    public class ManagerTests
+    {
+        // Hands a message to a manager as its receive loop does.
+        private static void Receive(RedirectionManagerBase manager, string message) =>
+            Invoke(manager, "ProcessData", Encoding.UTF8.GetBytes(message));
+
+        private static void Invoke(RedirectionManagerBase manager, string method, object argument) =>
+            manager.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(manager, new[] { argument });
+
+        private static Controller NewController()
+        {
+            var controller = new Controller();
+            controller.Initialize(IntPtr.Zero, true);
+            return controller;
+        }
+
+        [Fact]
+        public void UsbManagerWithNoDriverReadyHasNoDevicesAndDefaultSettings()
+        {
+            Controller controller = NewController();
+            controller.AddManager(301, ManagerCategory.USB);
+            var usb = (UsbManager)controller.GetManager(301, ManagerCategory.USB);
+
+            Assert.Empty(usb.ListDevices());
+            Assert.Empty(usb.GetDeviceMenuItems());
+            Assert.False(usb.AreDevicesAttached());
+            Assert.False(usb.StoreSettings(new UsbSettings()));
+            UsbSettings settings = usb.RetrieveSettings();
+            Assert.Equal(UsbInsertionAction.Ask, settings.NewDevices);
+            Assert.Equal(UsbInsertionAction.Ask, settings.ExistingDevices);
+            controller.RemoveAll();
+        }
+
+        [Fact]
+        public void LocalIMEManagerWithNoDriverReadyHasDefaultSettings()
+        {
+            using var ime = new LocalIMEManager(401, NewController());
+
+            Assert.False(ime.StoreSettings(new LocalIMESettings { FeatureState = LocalIMEMode.Seamless }));
+            Assert.Equal(LocalIMEMode.Off, ime.RetrieveSettings().FeatureState);
+            ime.Stop();
+        }
+
+        [Fact]
+        public void SettingsAndStatusTextsMapBothWays()
+        {
+            foreach (UsbInsertionAction action in Enum.GetValues(typeof(UsbInsertionAction)))
+            {
+                Assert.Equal(action, UsbSettings.FromString(UsbSettings.ToString(action)));
+            }
+            Assert.Equal("Ignore", UsbSettings.ToString(UsbInsertionAction.Ignore));
+            Assert.Throws<InvalidDataException>(() => UsbSettings.FromString("Never"));
+
+            foreach (UsbDeviceConnectionStatus status in Enum.GetValues(typeof(UsbDeviceConnectionStatus)))
+            {
+                Assert.Equal(status, UsbDevice.FromString(status.ToString()));
+            }
+            Assert.Equal(UsbDeviceConnectionStatus.Unknown, UsbDevice.FromString("Gone"));
+        }
+
+        [Fact]
+        public void DriverStatusMessagesSetWhetherAManagerIsActive()
+        {
+            Controller controller = NewController();
+            controller.AddManager(601, ManagerCategory.USB);
+            controller.AddManager(601, ManagerCategory.WC);
+            var ime = new LocalIMEManager(602, controller);
+            int changes = 0;
+            RedirectionManagerBase.Delegate_for_OnStatusChanged changed = session => changes++;
+            RedirectionManagerBase usb = controller.GetManager(601, ManagerCategory.USB);
+            RedirectionManagerBase wc = controller.GetManager(601, ManagerCategory.WC);
+
+            foreach (var (manager, tag) in new[] { (usb, "USBDriverStatus"), (ime, "LocalIMEDriverStatus") })
+            {
+                manager.RegisterEventHandler(ManagerEventHandler.OnStatusChanged, changed);
+                Receive(manager, $"<{tag}>Ready</{tag}>");
+                Assert.True(manager.IsActive());
+                Receive(manager, $"<{tag}>NotReady</{tag}>");
+                Assert.False(manager.IsActive());
+            }
+            Assert.Equal(4, changes);
+
+            wc.RegisterEventHandler(ManagerEventHandler.OnStatusChanged, changed);
+            Invoke(wc, "PipeStateChange", true);
+            Assert.True(wc.IsActive());
+            Invoke(wc, "PipeStateChange", true);
+            Invoke(wc, "PipeStateChange", false);
+            Assert.False(wc.IsActive());
+            Assert.Equal(6, changes);
+
+            ime.Stop();
+            ime.Dispose();
+            controller.RemoveAll();
+        }
+    }
+}
