@@ -20,14 +20,12 @@ namespace DesktopViewerHost
         private static int Main(string[] args)
         {
             var sessions = new uint[args.Length];
+            bool valid = args.Length > 0;
             for (int i = 0; i < args.Length; i++)
             {
-                if (!uint.TryParse(args[i], out sessions[i]))
-                {
-                    sessions = new uint[0];
-                }
+                valid &= uint.TryParse(args[i], out sessions[i]);
             }
-            if (sessions.Length == 0)
+            if (!valid)
             {
                 Console.Error.WriteLine("Usage: mono DesktopViewerHost.exe SESSION_ID [SESSION_ID ...]");
                 return 2;
