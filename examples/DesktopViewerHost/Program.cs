@@ -84,9 +84,12 @@ namespace DesktopViewerHost
             {
                 using var ime = new LocalIMEManager(session, controller);
                 Register(ime);
-                new Thread(ime.RunAsync).Start();
+                var thread = new Thread(ime.RunAsync);
+                thread.Start();
                 Console.WriteLine("Session {0}: local IME feature state: {1}", session, ime.RetrieveSettings().FeatureState);
                 ime.Stop();
+                // As the Controller does: the manager's thread ends before the manager is disposed.
+                thread.Join();
             }
 
             uint other = 0;
