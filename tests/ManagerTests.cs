@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using System.Reflection;
 using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using Obrotro.ManagerReference;
 using Xunit;
 
@@ -13,8 +15,24 @@ namespace Obrotro.RedirectionManager.Tests
         private static void Receive(RedirectionManagerBase manager, string message) =>
             Invoke(manager, "ProcessData", Encoding.UTF8.GetBytes(message));
 
-        private static void Invoke(RedirectionManagerBase manager, string method, object argument) =>
-            manager.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(manager, new[] { argument });
+        private static object Invoke(RedirectionManagerBase manager, string method, object argument) =>
+            typeof(RedirectionManagerBase).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(manager, new[] { argument });
+
+        private static FieldInfo Field(Type type, string name) => type.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic);
+
+        // Stands in for the pipe to the virtual driver: a file, whose reads give at most 8 bytes, as a pipe may.
+        private class ChunkedPipe : FileStream
+        {
+            public ChunkedPipe(RedirectionManagerBase manager) : base(Path.GetTempFileName(), FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, 1024, FileOptions.DeleteOnClose)
+            {
+                Field(typeof(RedirectionManagerBase), "pipeFStream").SetValue(manager, this);
+                Field(typeof(RedirectionManagerBase), "pipeHandle").SetValue(manager, SafeFileHandle);
+                Field(typeof(RedirectionManagerBase), "_WaitForCancelAsync").SetValue(manager, new TaskCompletionSource<int>().Task);
+            }
+
+            public override Task<int> ReadAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken) =>
+                base.ReadAsync(buffer, offset, Math.Min(count, 8), cancellationToken);
+        }
 
         private static Controller NewController()
         {
@@ -100,6 +118,19 @@ namespace Obrotro.RedirectionManager.Tests
             ime.Stop();
             ime.Dispose();
             controller.RemoveAll();
+        }
+
+        [Fact]
+        public async Task MessagesAreFramedWithTheirSizeInBytesAndReadWhole()
+        {
+            var input = new InputManager(801, NewController());
+            using var pipe = new ChunkedPipe(input);
+
+            Invoke(input, "TransmitData", "<Name>Zoë</Name>");
+            pipe.Position = 0;
+            var read = (Task<byte[]>)Invoke(input, "ReadMessageAsync", CancellationToken.None);
+
+            Assert.Equal("<Name>Zoë</Name>", Encoding.UTF8.GetString(await read));
         }
     }
 }

@@ -458,8 +458,13 @@ namespace Obrotro.RedirectionManager
         {
             byte[] buffer = new byte[count];
 
-            // Read pipe data
-            int cnt = await pipeFStream.ReadAsync(buffer, 0, buffer.Length, cancelToken).ConfigureAwait(false);
+            // Read pipe data until the buffer is full, as a message may arrive in several pieces
+            int cnt = 0;
+            int read;
+            while (cnt < count && (read = await pipeFStream.ReadAsync(buffer, cnt, buffer.Length - cnt, cancelToken).ConfigureAwait(false)) > 0)
+            {
+                cnt += read;
+            }
 
             return new(buffer, cnt);
         }
@@ -508,9 +513,9 @@ namespace Obrotro.RedirectionManager
                     {
                         var sb = new StringBuilder();
 
-                        // Prepend the data to be transmitted with the length of data '<Size>0xTTTTTTTT</Size>'.
+                        // Prepend the data to be transmitted with the length of data in UTF-8 bytes '<Size>0xTTTTTTTT</Size>'.
                         sb.Append("<Size>0x");
-                        sb.Append(data.Length.ToString("X8", System.Globalization.NumberFormatInfo.InvariantInfo));
+                        sb.Append(Encoding.UTF8.GetByteCount(data).ToString("X8", System.Globalization.NumberFormatInfo.InvariantInfo));
                         sb.Append("</Size>");
 
                         // payload
