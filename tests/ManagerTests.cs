@@ -132,5 +132,45 @@ namespace Obrotro.RedirectionManager.Tests
 
             Assert.Equal("<Name>Zoë</Name>", Encoding.UTF8.GetString(await read));
         }
+
+        [Fact]
+        public void AMessageThatFailsToParseLeavesTheManagersLockFree()
+        {
+            Controller controller = NewController();
+            var input = new InputManager(811, controller);
+            var ime = new LocalIMEManager(812, controller);
+            var usb = new UsbManager(813, null, controller);
+
+            foreach (var (manager, gate, message) in new (RedirectionManagerBase, string, string)[]
+            {
+                (input, "_settingsdata", "<RespRelativeMouseData><HostSupported>true</RespRelativeMouseData>"),
+                (ime, "SettingsData", "<LocalIMERetrieveSettings><FeatureState>Sometimes</FeatureState></LocalIMERetrieveSettings>"),
+                (usb, "DeviceListLock", "<USBDeviceList><Item><DeviceName>Key</DeviceName>"),
+                (usb, "SettingsData", "<USBRetrieveSettings><NewDevices>Never</NewDevices></USBRetrieveSettings>"),
+            })
+            {
+                Exception error = null;
+                var receiver = new Thread(() =>
+                {
+                    try
+                    {
+                        Receive(manager, message);
+                    }
+                    catch (TargetInvocationException ex)
+                    {
+                        error = ex.InnerException;
+                    }
+                });
+                receiver.Start();
+                receiver.Join();
+
+                Assert.NotNull(error);
+                object held = Field(manager.GetType(), gate).GetValue(manager);
+                Assert.True(Monitor.TryEnter(held, 1000), $"{gate} of {manager.GetType().Name} is still held");
+                Monitor.Exit(held);
+            }
+            ime.Dispose();
+            usb.Dispose();
+        }
     }
 }

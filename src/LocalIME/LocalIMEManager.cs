@@ -120,16 +120,22 @@ namespace Obrotro.RedirectionManager
                         case "LocalIMERetrieveSettings":
                             Monitor.Enter(SettingsData);
 
-                            if (reader.ReadToFollowing("FeatureState"))
-                                SettingsData.FeatureState = (LocalIMEMode)Enum.Parse(typeof(LocalIMEMode),
-                                                                                     reader.ReadString());
-                            if (reader.ReadToFollowing("LearnMoreURL"))
-                                SettingsData.LearnMoreURL = reader.ReadString();
-                            if (reader.ReadToFollowing("IsIMEPageShown"))
-                                SettingsData.IsIMEPageShown = (IMEPageShownMode)Enum.Parse(typeof(IMEPageShownMode),
-                                                                                           reader.ReadString());
-                            Monitor.Pulse(SettingsData);
-                            Monitor.Exit(SettingsData);
+                            try
+                            {
+                                if (reader.ReadToFollowing("FeatureState"))
+                                    SettingsData.FeatureState = (LocalIMEMode)Enum.Parse(typeof(LocalIMEMode),
+                                                                                         reader.ReadString());
+                                if (reader.ReadToFollowing("LearnMoreURL"))
+                                    SettingsData.LearnMoreURL = reader.ReadString();
+                                if (reader.ReadToFollowing("IsIMEPageShown"))
+                                    SettingsData.IsIMEPageShown = (IMEPageShownMode)Enum.Parse(typeof(IMEPageShownMode),
+                                                                                               reader.ReadString());
+                                Monitor.Pulse(SettingsData);
+                            }
+                            finally
+                            {
+                                Monitor.Exit(SettingsData);
+                            }
                             break;
 
                         default:

@@ -195,38 +195,50 @@ namespace Obrotro.RedirectionManager
 
                         case "USBDeviceList":
                             Monitor.Enter(this.DeviceListLock); // lock
-                            XmlReader subReader = xReader.ReadSubtree();
-                            this.ParseItemList(ref subReader, ref this.DeviceListData);
-                            Monitor.Pulse(this.DeviceListLock); // unblock
-                            Monitor.Exit(this.DeviceListLock); // unlock
+                            try
+                            {
+                                XmlReader subReader = xReader.ReadSubtree();
+                                this.ParseItemList(ref subReader, ref this.DeviceListData);
+                                Monitor.Pulse(this.DeviceListLock); // unblock
+                            }
+                            finally
+                            {
+                                Monitor.Exit(this.DeviceListLock); // unlock
+                            }
                             break;
 
                         case "USBRetrieveSettings":
                             Monitor.Enter(this.SettingsData); // lock
-                            if (xReader.ReadToFollowing("NewDevices"))
+                            try
                             {
-                                string? strNewDevices = xReader.GetAttribute("ReadOnly");
-                                if (strNewDevices != null)
+                                if (xReader.ReadToFollowing("NewDevices"))
                                 {
-                                    this.SettingsData.NewDevicesReadOnly = strNewDevices.ToLowerInvariant() == "true";
-                                }
+                                    string? strNewDevices = xReader.GetAttribute("ReadOnly");
+                                    if (strNewDevices != null)
+                                    {
+                                        this.SettingsData.NewDevicesReadOnly = strNewDevices.ToLowerInvariant() == "true";
+                                    }
                                 
-                                this.SettingsData.NewDevices = UsbSettings.FromString(xReader.ReadString());
-                            }
-                            
-                            if (xReader.ReadToFollowing("ExistingDevices"))
-                            {
-                                string? strExistingDevices = xReader.GetAttribute("ReadOnly");
-                                if (strExistingDevices != null)
-                                {
-                                    this.SettingsData.ExistingDevicesReadOnly = strExistingDevices.ToLowerInvariant() == "true";
+                                    this.SettingsData.NewDevices = UsbSettings.FromString(xReader.ReadString());
                                 }
-
-                                this.SettingsData.ExistingDevices = UsbSettings.FromString(xReader.ReadString());
-                            }
                             
-                            Monitor.Pulse(this.SettingsData); // unblock
-                            Monitor.Exit(this.SettingsData); // unlock
+                                if (xReader.ReadToFollowing("ExistingDevices"))
+                                {
+                                    string? strExistingDevices = xReader.GetAttribute("ReadOnly");
+                                    if (strExistingDevices != null)
+                                    {
+                                        this.SettingsData.ExistingDevicesReadOnly = strExistingDevices.ToLowerInvariant() == "true";
+                                    }
+
+                                    this.SettingsData.ExistingDevices = UsbSettings.FromString(xReader.ReadString());
+                                }
+                            
+                                Monitor.Pulse(this.SettingsData); // unblock
+                            }
+                            finally
+                            {
+                                Monitor.Exit(this.SettingsData); // unlock
+                            }
                             break;
 
                         default:

@@ -39,32 +39,38 @@ namespace Obrotro.RedirectionManager
                     if (xr.Name == "RespRelativeMouseData")
                     {
                         Monitor.Enter(_settingsdata);
-                        if (xr.ReadToFollowing("HostSupported"))
+                        try
                         {
-                            _settingsdata.HostSupported = (xr.ReadString().ToLowerInvariant() == "true") ? true : false;
+                            if (xr.ReadToFollowing("HostSupported"))
+                            {
+                                _settingsdata.HostSupported = (xr.ReadString().ToLowerInvariant() == "true") ? true : false;
+                            }
+                            else
+                            {
+                                Trace.WriteLine("ProcessData: Failed to find HostSupported flag");
+                            }
+                            if (xr.ReadToFollowing("FeatureSupported"))
+                            {
+                                _settingsdata.FeatureSupported = (xr.ReadString().ToLowerInvariant() == "true") ? true : false;
+                            }
+                            if (xr.ReadToFollowing("EnableRelativeMouse"))
+                            {
+                                _settingsdata.EnableRelativeMouse = (xr.ReadString().ToLowerInvariant() == "true") ? true : false;
+                            }
+                            if (xr.ReadToFollowing("ConstrainToWindow"))
+                            {
+                                _settingsdata.ConstrainToWindow = (xr.ReadString().ToLowerInvariant() == "true") ? true : false;
+                            }
+                            if (xr.ReadToFollowing("ScaleMouseInput"))
+                            {
+                                _settingsdata.ScaleMouseInput = (xr.ReadString().ToLowerInvariant() == "true") ? true : false;
+                            }
+                            Monitor.Pulse(_settingsdata);
                         }
-                        else
+                        finally
                         {
-                            Trace.WriteLine("ProcessData: Failed to find HostSupported flag");
+                            Monitor.Exit(_settingsdata);
                         }
-                        if (xr.ReadToFollowing("FeatureSupported"))
-                        {
-                            _settingsdata.FeatureSupported = (xr.ReadString().ToLowerInvariant() == "true") ? true : false;
-                        }
-                        if (xr.ReadToFollowing("EnableRelativeMouse"))
-                        {
-                            _settingsdata.EnableRelativeMouse = (xr.ReadString().ToLowerInvariant() == "true") ? true : false;
-                        }
-                        if (xr.ReadToFollowing("ConstrainToWindow"))
-                        {
-                            _settingsdata.ConstrainToWindow = (xr.ReadString().ToLowerInvariant() == "true") ? true : false;
-                        }
-                        if (xr.ReadToFollowing("ScaleMouseInput"))
-                        {
-                            _settingsdata.ScaleMouseInput = (xr.ReadString().ToLowerInvariant() == "true") ? true : false;
-                        }
-                        Monitor.Pulse(_settingsdata);
-                        Monitor.Exit(_settingsdata);
                     }
                     else
                     {
