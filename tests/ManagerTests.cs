@@ -172,5 +172,26 @@ namespace Obrotro.RedirectionManager.Tests
             ime.Dispose();
             usb.Dispose();
         }
+
+        [Fact]
+        public async Task StoppingAUsbManagerWakesTheCallersWaitingForTheDriver()
+        {
+            var usb = new UsbManager(821, null, NewController());
+            using var pipe = new ChunkedPipe(usb);
+            Receive(usb, "<USBDriverStatus>Ready</USBDriverStatus>");
+
+            Task<UsbDevice[]> devices = Task.Run(usb.ListDevices);
+            Assert.True(SpinWait.SpinUntil(() => new FileInfo(pipe.Name).Length > 0, 5000));
+            long asked = new FileInfo(pipe.Name).Length;
+            Task<UsbSettings> settings = Task.Run(usb.RetrieveSettings);
+            Assert.True(SpinWait.SpinUntil(() => new FileInfo(pipe.Name).Length > asked, 5000));
+            usb.Stop();
+
+            Assert.Same(devices, await Task.WhenAny(devices, Task.Delay(5000)));
+            Assert.Empty(await devices);
+            Assert.Same(settings, await Task.WhenAny(settings, Task.Delay(5000)));
+            Assert.Equal(UsbInsertionAction.Ask, (await settings).NewDevices);
+            usb.Dispose();
+        }
     }
 }

@@ -498,6 +498,15 @@ namespace Obrotro.RedirectionManager
                 isActive = false;
                 OnStatusActiveChanged();
                 OnStopped();
+
+                // No reply comes after a stop: wake every caller still waiting for one.
+                Monitor.Enter(this.DeviceListLock); // lock
+                Monitor.PulseAll(this.DeviceListLock); // unblock
+                Monitor.Exit(this.DeviceListLock); // unlock
+
+                Monitor.Enter(this.SettingsData); // lock
+                Monitor.PulseAll(this.SettingsData); // unblock
+                Monitor.Exit(this.SettingsData); // unlock
                 base.Stop();
             }
         }
