@@ -195,7 +195,7 @@ namespace Obrotro.RedirectionManager
                     TransmitData("<LocalIMERetrieveSettings></LocalIMERetrieveSettings>");
                     do
                     {
-                        if (Monitor.Wait(SettingsData, (Int32)5000))
+                        if (Monitor.Wait(SettingsData, 5000))
                             break;
                         PipeStateChange(false);
                         retryCount--;

@@ -150,10 +150,10 @@ namespace Obrotro.RedirectionManager
             switch (code)
             {
                 case ManagerEventHandler.OnStatusChanged:
-                    StatusActiveChanged += (Delegate_for_OnStatusChanged)(object)method;
+                    StatusActiveChanged += (Delegate_for_OnStatusChanged)method;
                     break;
                 case ManagerEventHandler.OnStopped:
-                    Stopped += (Delegate_for_OnStopped)(object)method;
+                    Stopped += (Delegate_for_OnStopped)method;
                     break;
             }
         }
