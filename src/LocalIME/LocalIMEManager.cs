@@ -159,14 +159,12 @@ namespace Obrotro.RedirectionManager
         {
             using (Log.TraceEntryExit())
             {
-                LocalIMESettings _settings = settings;
-
                 if (isActive)
                 {
                     StringBuilder sb = new StringBuilder("<LocalIMEStoreSettings>");
                   
                     sb.Append("<LocalIMEMode>");
-                    sb.Append(_settings.FeatureState.ToString());
+                    sb.Append(settings.FeatureState.ToString());
                     sb.Append("</LocalIMEMode>");
 
                     sb.Append("</LocalIMEStoreSettings>");

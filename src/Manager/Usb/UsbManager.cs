@@ -254,24 +254,23 @@ namespace Obrotro.RedirectionManager
         {
             using (TraceModule<MyTraceModuleInstaller>.TraceEntryExit())
             {
-                UsbSettings tmpSettings = settings;
                 if (this.isActive == true)
                 {
-                    if((tmpSettings.ExistingDevicesReadOnly != true) || (tmpSettings.NewDevicesReadOnly != true))
+                    if((settings.ExistingDevicesReadOnly != true) || (settings.NewDevicesReadOnly != true))
                     {
                         StringBuilder strDesc = new StringBuilder("<USBStoreSettings>");
 
-                        if(tmpSettings.NewDevicesReadOnly != true)
+                        if(settings.NewDevicesReadOnly != true)
                         {
                             strDesc.Append("<NewDevices>");
-                            strDesc.Append(UsbSettings.ToString(tmpSettings.NewDevices));
+                            strDesc.Append(UsbSettings.ToString(settings.NewDevices));
                             strDesc.Append("</NewDevices>");
                         }
 
-                        if(tmpSettings.ExistingDevicesReadOnly != true)
+                        if(settings.ExistingDevicesReadOnly != true)
                         {
                             strDesc.Append("<ExistingDevices>");
-                            strDesc.Append(UsbSettings.ToString(tmpSettings.ExistingDevices));
+                            strDesc.Append(UsbSettings.ToString(settings.ExistingDevices));
                             strDesc.Append("</ExistingDevices>");
                         }
 

@@ -90,16 +90,15 @@ namespace Obrotro.RedirectionManager
         {
             using (TraceModule<MyTraceModuleInstaller>.TraceEntryExit())
             {
-                InputSettings s = settings;
                 StringBuilder instruction = new StringBuilder("<SetRelativeMouseData>");
                 instruction.Append("<EnableRelativeMouse>");
-                instruction.Append(s.EnableRelativeMouse.ToString().ToLowerInvariant());
+                instruction.Append(settings.EnableRelativeMouse.ToString().ToLowerInvariant());
                 instruction.Append("</EnableRelativeMouse>");
                 instruction.Append("<ConstrainToWindow>");
-                instruction.Append(s.ConstrainToWindow.ToString().ToLowerInvariant());
+                instruction.Append(settings.ConstrainToWindow.ToString().ToLowerInvariant());
                 instruction.Append("</ConstrainToWindow>");
                 instruction.Append("<ScaleMouseInput>");
-                instruction.Append(s.ScaleMouseInput.ToString().ToLowerInvariant());
+                instruction.Append(settings.ScaleMouseInput.ToString().ToLowerInvariant());
                 instruction.Append("</ScaleMouseInput>");
                 instruction.Append("</SetRelativeMouseData>");
 
