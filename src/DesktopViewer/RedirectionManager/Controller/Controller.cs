@@ -157,7 +157,7 @@ namespace Obrotro.RedirectionManager
 
                 lock (managerLock)
                 {
-                    var mk = new ManagerKey(ccmSessionId, type); ;
+                    var mk = new ManagerKey(ccmSessionId, type);
                     RemoveManager(mk);
                 }
             }
